@@ -10,9 +10,9 @@ using System.Windows.Media;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.IO.Compression;
 using MyAPP.Services;
 using MyAPP.Models;
-using MyAPP.Dialogs;
 using PdfSharp.Fonts;
 
 // WPF 与 WinForms 共用类型名，WPF 优先使用

@@ -206,4 +206,10 @@ public partial class MainWindow : Window
         _watermarkCts?.Cancel();
     }
 
+    /// <summary>用资源管理器打开文件夹；启动失败时忽略。</summary>
+    private static void OpenFolderInExplorer(string dir)
+    {
+        try { System.Diagnostics.Process.Start("explorer.exe", "\"" + dir + "\""); } catch { }
+    }
+
 }

@@ -10,67 +10,6 @@ namespace MyAPP;
 
 public partial class MainWindow : Window
 {
-    [System.Diagnostics.DebuggerNonUserCode]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "8.0.24.0")]
-    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-    void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target) {
-    switch (connectionId)
-    {
-    case 15:
-    ((System.Windows.Controls.Border)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.MergePreviewItem_MouseLeftButtonDown);
-    break;
-    case 16:
-    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.MergePreviewRotate_Click);
-    break;
-    case 17:
-    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.MergePreviewDelete_Click);
-    break;
-    case 30:
-    ((System.Windows.Controls.Border)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.SplitPreviewItem_MouseLeftButtonDown);
-    break;
-    case 37:
-    ((System.Windows.Controls.Border)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.ExtractPreviewItem_MouseLeftButtonDown);
-    break;
-    case 38:
-    ((System.Windows.Controls.Border)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.ExtractPreviewCheck_Toggle);
-    break;
-    case 39:
-    ((System.Windows.Controls.Border)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.ExtractPreviewCheck_Toggle);
-    break;
-    case 47:
-    ((System.Windows.Controls.Border)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.RemovePreviewItem_MouseLeftButtonDown);
-    break;
-    case 48:
-    ((System.Windows.Controls.Border)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.RemovePreviewCheck_Toggle);
-    break;
-    case 49:
-    ((System.Windows.Controls.Border)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.RemovePreviewCheck_Toggle);
-    break;
-    case 59:
-    System.Windows.Controls.Border fileAdjustItem = (System.Windows.Controls.Border)(target);
-    fileAdjustItem.MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.FileAdjustItem_MouseLeftButtonDown);
-    fileAdjustItem.PreviewMouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.FileAdjustItem_PreviewMouseLeftButtonDown);
-    fileAdjustItem.MouseMove += new System.Windows.Input.MouseEventHandler(this.FileAdjustItem_MouseMove);
-    fileAdjustItem.GiveFeedback += new System.Windows.GiveFeedbackEventHandler(this.FileAdjustItem_GiveFeedback);
-    fileAdjustItem.DragOver += new System.Windows.DragEventHandler(this.FileAdjustItem_DragOver);
-    fileAdjustItem.Drop += new System.Windows.DragEventHandler(this.FileAdjustItem_Drop);
-    fileAdjustItem.ContextMenuOpening += new System.Windows.Controls.ContextMenuEventHandler(this.FileAdjustItem_ContextMenuOpening);
-    break;
-    case 60:
-    ((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(this.FileAdjustContextMove_Click);
-    break;
-    case 61:
-    ((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(this.FileAdjustContextDelete_Click);
-    break;
-    case 62:
-    ((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(this.FileAdjustContextRotateLeft_Click);
-    break;
-    case 63:
-    ((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(this.FileAdjustContextRotateRight_Click);
-    break;
-    }
-    }
-
     private ImageSource GetFileAdjustThumbnail(int index) {
         return _fileAdjustPages[index].ThumbnailSource;
     }

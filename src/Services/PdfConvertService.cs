@@ -228,9 +228,9 @@ namespace MyAPP.Services
                     return true;
                 }
                 var raw = image.RawBytes;
-                if (raw != null && raw.Count > 0)
+                if (raw.Length > 0)
                 {
-                    bytes = raw is byte[] arr ? arr : raw.ToArray();
+                    bytes = raw.ToArray();
                     isPng = false;
                     return true;
                 }

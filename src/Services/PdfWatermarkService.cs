@@ -128,6 +128,22 @@ public static class PdfWatermarkService
             File.Move(writePath, outputPath, true);
     }
 
+    /// <summary>
+    /// 按 <see cref="WatermarkOptions"/> 添加水印；失败或取消均返回 false。
+    /// </summary>
+    public static bool AddWatermark(string sourcePath, string outputPath, WatermarkOptions options, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            AddWatermark(sourcePath, outputPath, options.TextWatermark, options.ImageWatermark, options.PageIndices, null, cancellationToken);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     private static HashSet<int> GetTargetPageIndices(int totalPages, IReadOnlyList<int>? pageIndicesZeroBased)
     {
         // A null or empty list means every page.
@@ -418,6 +434,16 @@ public static class PdfWatermarkService
         if (string.Equals(full, full2, StringComparison.OrdinalIgnoreCase))
             return Path.Combine(Path.GetDirectoryName(outputPath) ?? Path.GetTempPath(), Path.GetRandomFileName() + ".pdf");
         return outputPath;
+    }
+
+    /// <summary>一次添加水印的全部参数。</summary>
+    public sealed class WatermarkOptions
+    {
+        public TextWatermarkOptions? TextWatermark { get; set; }
+        public ImageWatermarkOptions? ImageWatermark { get; set; }
+        /// <summary>要加水印的页索引（0 基）；null 表示所有页。</summary>
+        public IReadOnlyList<int>? PageIndices { get; set; }
+        public double Opacity { get; set; } = 0.4;
     }
 
     /// <summary>文字水印参数。</summary>
