@@ -28,10 +28,11 @@ public partial class MainWindow : Window
             MessageBox.Show("请先选择有效的源 PDF 文件。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        // The output path read earlier is discarded; the default output is refreshed first and the
-        // box is read again, so this value is the one that gets used.
-        UpdateWatermarkDefaultOutput();
-        out_ = WatermarkOutputPath?.Text?.Trim();
+        if (string.IsNullOrEmpty(out_))
+        {
+            UpdateWatermarkDefaultOutput();
+            out_ = WatermarkOutputPath?.Text?.Trim();
+        }
         if (string.IsNullOrEmpty(out_))
         {
             MessageBox.Show("请选择或输入输出路径。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);

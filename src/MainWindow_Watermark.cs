@@ -240,11 +240,11 @@ namespace MyAPP
             // the rotation field still holds the preset's value.
             if (WatermarkTextRotation != null)
                 for (int i = 0; i < WatermarkTextRotation.Items.Count; i++)
-                    if (WatermarkTextRotation.Items[i] is System.Windows.Controls.ComboBoxItem cbiR && double.TryParse(cbiR.Content?.ToString()?.TrimEnd('°').Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double rVal) && Math.Abs(rVal - p.TextRotationDegrees) < 0.1)
+                    if (double.TryParse(((WatermarkTextRotation.Items[i] as System.Windows.Controls.ComboBoxItem)?.Content ?? WatermarkTextRotation.Items[i])?.ToString()?.TrimEnd('°').Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double rVal) && Math.Abs(rVal - p.TextRotationDegrees) < 0.1)
                     { WatermarkTextRotation.SelectedIndex = i; break; }
             if (WatermarkImageRotation != null)
                 for (int i = 0; i < WatermarkImageRotation.Items.Count; i++)
-                    if (WatermarkImageRotation.Items[i] is System.Windows.Controls.ComboBoxItem cbiR && double.TryParse(cbiR.Content?.ToString()?.TrimEnd('°').Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double rVal) && Math.Abs(rVal - p.ImageRotationDegrees) < 0.1)
+                    if (double.TryParse(((WatermarkImageRotation.Items[i] as System.Windows.Controls.ComboBoxItem)?.Content ?? WatermarkImageRotation.Items[i])?.ToString()?.TrimEnd('°').Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double rVal) && Math.Abs(rVal - p.ImageRotationDegrees) < 0.1)
                     { WatermarkImageRotation.SelectedIndex = i; break; }
             // Setting SelectedIndex above can already raise refreshes before all fields are
             // restored. This final call redraws the overlays with the complete preset.
