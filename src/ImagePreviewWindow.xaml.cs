@@ -111,7 +111,7 @@ namespace MyAPP
 
         /// <summary>
         /// Index and nav update at once; the large render runs off the UI thread and its image is
-        /// swapped in afterwards.
+        /// swapped in afterwards, unless another page has been chosen meanwhile.
         /// </summary>
         private void GoToPage(int pageIndexZeroBased)
         {
@@ -129,7 +129,7 @@ namespace MyAPP
                     if (large == null) return;
                     dispatcher.BeginInvoke(new Action(() =>
                     {
-                        try { PreviewImage.Source = large; }
+                        try { if (_currentPageIndex == pageIndexZeroBased) PreviewImage.Source = large; }
                         catch { }
                     }));
                 }

@@ -439,9 +439,7 @@ namespace MyAPP
             var selectedOneBased = new HashSet<int>(PdfService.GetPageIndicesFromRange(rangeText));
             foreach (var p in _extractPreviewPages)
                 p.IsSelected = selectedOneBased.Contains(p.PageIndexInFile + 1);
-            // This counts the distinct numbers parsed from the input, not the preview items that
-            // were ticked.
-            var selectedCount = selectedOneBased.Count;
+            var selectedCount = _extractPreviewPages.Count(p => p.IsSelected);
             SetStatus($"已根据输入勾选 {selectedCount} 页");
         }
 
@@ -596,7 +594,7 @@ namespace MyAPP
             var selectedOneBased = new HashSet<int>(PdfService.GetPageIndicesFromRange(rangeText));
             foreach (var p in _removePreviewPages)
                 p.IsSelected = selectedOneBased.Contains(p.PageIndexInFile + 1);
-            var selectedCount = selectedOneBased.Count;
+            var selectedCount = _removePreviewPages.Count(p => p.IsSelected);
             SetStatus($"已勾选 {selectedCount} 页（将删除）");
         }
 

@@ -87,6 +87,8 @@ namespace MyAPP
                 // The output path is the same file the pages are read from, so it is overwritten
                 // in place.
                 PdfService.MergeWithPageOptions(path, spec);
+                // The file now holds the pages in list order, so each item's index is its position.
+                for (int i = 0; i < _fileAdjustPages.Count; i++) _fileAdjustPages[i].PageIndexInFile = i;
                 SetStatus("已保存到原文件：" + path);
                 MessageBox.Show("已保存到原文件。", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
             }
@@ -381,6 +383,9 @@ namespace MyAPP
             // The output path is captured in a local because the lambdas below read it after this
             // handler has returned, while the text box can still change.
             var outputPath = output;
+            // A file already at the output path (possibly the source itself) is not a leftover of
+            // this run, so a failed or cancelled run leaves it alone.
+            bool outputExisted = File.Exists(outputPath);
 
             // Progress<T> is constructed here on the UI thread, so its callback posts back to that
             // thread and can touch CompressStatusText even though the report comes from the
@@ -390,9 +395,8 @@ namespace MyAPP
                 CompressStatusText.Text = p.Message;
             });
 
-            // Task.Run receives the same token, so a Cancel that lands before the task starts
-            // means the body never runs. That drops the OperationCanceledException handler too,
-            // which leaves the start button disabled and the progress bar showing.
+            // Task.Run is not given the token, so the body always runs: a Cancel that lands
+            // before it starts still ends in the OperationCanceledException handler below.
             System.Threading.Tasks.Task.Run(() =>
             {
                 try
@@ -430,10 +434,10 @@ namespace MyAPP
                 }
                 catch (OperationCanceledException)
                 {
-                    // A cancelled or failed run can leave a partial output file behind, so it is
-                    // deleted best-effort. A deletion error is swallowed so the UI reset below
-                    // still happens.
-                    try { if (File.Exists(outputPath)) File.Delete(outputPath); } catch { }
+                    // A cancelled or failed run can leave a partial output file behind, so a new
+                    // one is deleted best-effort. A deletion error is swallowed so the UI reset
+                    // below still happens.
+                    try { if (!outputExisted && File.Exists(outputPath)) File.Delete(outputPath); } catch { }
                     Dispatcher.Invoke(() =>
                     {
                         CompressStartButton.IsEnabled = true;
@@ -446,7 +450,7 @@ namespace MyAPP
                 }
                 catch (Exception ex)
                 {
-                    try { if (File.Exists(outputPath)) File.Delete(outputPath); } catch { }
+                    try { if (!outputExisted && File.Exists(outputPath)) File.Delete(outputPath); } catch { }
                     Dispatcher.Invoke(() =>
                     {
                         CompressStartButton.IsEnabled = true;
@@ -457,7 +461,7 @@ namespace MyAPP
                         MessageBox.Show("压缩失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                     });
                 }
-            }, token);
+            });
         }
 
         private void CompressCancel_Click(object sender, RoutedEventArgs e)

@@ -340,6 +340,9 @@ public partial class MainWindow : Window
                 {
                     Dispatcher.Invoke(() =>
                     {
+                        // A report that arrives after the run has ended (button enabled again) is
+                        // stale and dropped.
+                        if (RedactExecuteButton.IsEnabled) return;
                         RedactStatusText.Text = p.Message;
                         // The bar stays on the 0–100 scale set above until a report carries a page
                         // total; then it switches to pages, e.g. page 3 of 12 shows a quarter
@@ -392,7 +395,7 @@ public partial class MainWindow : Window
                     MessageBox.Show("擦除失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
                 });
             }
-        }, _redactCts.Token);
+        });
     }
 
     private void RedactCancel_Click(object sender, RoutedEventArgs e)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -56,11 +57,11 @@ public partial class MainWindow : Window
             {
                 Text = content,
                 FontName = WatermarkFontName?.SelectedItem?.ToString() ?? "Microsoft YaHei",
-                FontSizePt = double.TryParse(WatermarkFontSize?.Text, out var fs) ? Math.Clamp(fs, 6, 200) : 48,
+                FontSizePt = double.TryParse(WatermarkFontSize?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var fs) ? Math.Clamp(fs, 6, 200) : 48,
                 Opacity = WatermarkTextOpacitySlider != null ? Math.Clamp(WatermarkTextOpacitySlider.Value / 100.0, 0, 1) : 0.4,
                 RotationDegrees = _watermarkTextRotationDegrees,
-                TileSpacingHorizontalPt = double.TryParse(WatermarkTextSpacingH?.Text, out var tsH) ? tsH : 120,
-                TileSpacingVerticalPt = double.TryParse(WatermarkTextSpacingV?.Text, out var tsV) ? tsV : 120
+                TileSpacingHorizontalPt = double.TryParse(WatermarkTextSpacingH?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var tsH) ? tsH : 120,
+                TileSpacingVerticalPt = double.TryParse(WatermarkTextSpacingV?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var tsV) ? tsV : 120
             };
             // The colour item's Tag holds "R,G,B". If the tag is missing or any part is not a
             // byte, the options keep their default colour.
@@ -101,8 +102,8 @@ public partial class MainWindow : Window
                 MaxHeightPt = 0,
                 Opacity = WatermarkImageOpacitySlider != null ? Math.Clamp(WatermarkImageOpacitySlider.Value / 100.0, 0, 1) : 0.5,
                 RotationDegrees = _watermarkImageRotationDegrees,
-                TileSpacingHorizontalPt = double.TryParse(WatermarkImageSpacingH?.Text, out var isH) ? isH : 80,
-                TileSpacingVerticalPt = double.TryParse(WatermarkImageSpacingV?.Text, out var isV) ? isV : 80
+                TileSpacingHorizontalPt = double.TryParse(WatermarkImageSpacingH?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var isH) ? isH : 80,
+                TileSpacingVerticalPt = double.TryParse(WatermarkImageSpacingV?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var isV) ? isV : 80
             };
             var (posMode, nine) = GetPositionFromIndex(WatermarkImagePosition?.SelectedIndex ?? 0);
             imageOpt.PositionMode = posMode;
@@ -197,7 +198,7 @@ public partial class MainWindow : Window
                     MessageBox.Show("添加水印失败或已取消。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             });
-        }, token);
+        });
     }
 
     /// <summary>取消水印</summary>

@@ -172,7 +172,11 @@ namespace MyAPP
             var indices = _fileAdjustPages.Select((it, i) => (it, i)).Where(x => x.it.IsSelected).Select(x => x.i).ToList();
             if (indices.Count == 0) indices.Add(idx);
             var thumbs = indices.Select(i => _fileAdjustPages[i].ThumbnailSource).ToList();
-            _fileAdjustDragPreviewWindow = new DragPreviewWindow { Owner = this, Left = System.Windows.Forms.Cursor.Position.X + 12, Top = System.Windows.Forms.Cursor.Position.Y + 12 };
+            // The cursor is read in physical pixels and turned into device-independent units for the
+            // window position.
+            var toDip = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
+            var start = toDip.Transform(new Point(System.Windows.Forms.Cursor.Position.X, System.Windows.Forms.Cursor.Position.Y));
+            _fileAdjustDragPreviewWindow = new DragPreviewWindow { Owner = this, Left = start.X + 12, Top = start.Y + 12 };
             _fileAdjustDragPreviewWindow.SetImages(thumbs);
             _fileAdjustDragPreviewWindow.Show();
             // The payload holds the list positions at drag start, so the drop handler relies on
@@ -193,9 +197,9 @@ namespace MyAPP
         {
             e.UseDefaultCursors = false;
             System.Windows.Input.Mouse.SetCursor(System.Windows.Input.Cursors.SizeAll);
-            // The preview window sits 12 px below and to the right of the pointer, in screen
-            // pixels.
-            if (_fileAdjustDragPreviewWindow != null) { var cursor = System.Windows.Forms.Cursor.Position; _fileAdjustDragPreviewWindow.Left = cursor.X + 12; _fileAdjustDragPreviewWindow.Top = cursor.Y + 12; }
+            // The preview window sits 12 units below and to the right of the pointer, whose screen
+            // pixels are turned into device-independent units first.
+            if (_fileAdjustDragPreviewWindow != null) { var toDip = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity; var cursor = toDip.Transform(new Point(System.Windows.Forms.Cursor.Position.X, System.Windows.Forms.Cursor.Position.Y)); _fileAdjustDragPreviewWindow.Left = cursor.X + 12; _fileAdjustDragPreviewWindow.Top = cursor.Y + 12; }
             FileAdjustScrollViewer_AutoScrollWhileDragging();
             e.Handled = true;
         }

@@ -74,6 +74,7 @@ public partial class MainWindow : Window
     private double _watermarkTextRotationDegrees = 0;
     private double _watermarkImageRotationDegrees = 0;
     private readonly ObservableCollection<WatermarkPreset> _watermarkPresets = new();
+    private bool _watermarkPresetsLoadFailed;
     private Point _watermarkDragStart;
     private bool _watermarkInitialized;
 

@@ -94,14 +94,15 @@ namespace MyAPP
             try
             {
                 string json = File.ReadAllText(path);
-                // Malformed JSON throws before any item is added and is ignored, which leaves the
-                // list empty. A JSON null gives a null list and also adds nothing.
+                // A locked file or malformed JSON throws before any item is added, leaving the list
+                // empty; the file is then backed up before the next save overwrites it. A JSON
+                // null gives a null list and also adds nothing.
                 var list = System.Text.Json.JsonSerializer.Deserialize<List<WatermarkPreset>>(json);
                 if (list != null)
                     foreach (var p in list)
                         _watermarkPresets.Add(p);
             }
-            catch { }
+            catch { _watermarkPresetsLoadFailed = true; }
         }
 
         private void SaveWatermarkPresetsToFile()
@@ -109,7 +110,12 @@ namespace MyAPP
             string path = GetWatermarkPresetFilePath();
             try
             {
-                // The whole collection is written each time, and the file is overwritten.
+                // The whole collection is written each time, and the file is overwritten. A file
+                // that could not be read at load is first copied to .bak; if that fails too,
+                // nothing is written.
+                if (_watermarkPresetsLoadFailed && File.Exists(path))
+                    File.Copy(path, path + ".bak", true);
+                _watermarkPresetsLoadFailed = false;
                 var list = _watermarkPresets.ToList();
                 var opts = new System.Text.Json.JsonSerializerOptions { WriteIndented = true };
                 string json = System.Text.Json.JsonSerializer.Serialize(list, opts);
@@ -124,7 +130,8 @@ namespace MyAPP
         }
 
         /// <summary>
-        /// Snapshot of the current controls as an unnamed preset. Text that does not parse falls
+        /// Snapshot of the current controls as an unnamed preset. Numbers are read with the
+        /// invariant culture, as ApplyWatermarkPreset writes them. Text that does not parse falls
         /// back to defaults: font size 48, text tile spacing 120, image tile spacing 80. A missing
         /// control gives null, or 0 for position, or 40 and 50 for the opacities.
         /// </summary>
@@ -139,15 +146,15 @@ namespace MyAPP
                 Both = WatermarkTypeBoth?.IsChecked == true,
                 TextContent = WatermarkTextContent?.Text ?? "",
                 FontName = WatermarkFontName?.SelectedItem?.ToString(),
-                FontSizePt = double.TryParse(WatermarkFontSize?.Text, out double fontSize) ? fontSize : 48,
+                FontSizePt = double.TryParse(WatermarkFontSize?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double fontSize) ? fontSize : 48,
                 TextColorTag = (WatermarkTextColor?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString(),
                 TextOpacityPercent = WatermarkTextOpacitySlider?.Value ?? 40,
                 TextRotationDegrees = _watermarkTextRotationDegrees,
                 TextPositionIndex = WatermarkTextPosition?.SelectedIndex ?? 0,
                 TextCustomLeftPt = _watermarkCustomTextLeftPt,
                 TextCustomBottomPt = _watermarkCustomTextBottomPt,
-                TextTileSpacingH = double.TryParse(WatermarkTextSpacingH?.Text, out double th) ? th : 120,
-                TextTileSpacingV = double.TryParse(WatermarkTextSpacingV?.Text, out double tv) ? tv : 120,
+                TextTileSpacingH = double.TryParse(WatermarkTextSpacingH?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double th) ? th : 120,
+                TextTileSpacingV = double.TryParse(WatermarkTextSpacingV?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double tv) ? tv : 120,
                 TextCustomWidthPx = _watermarkCustomTextWidthPx,
                 TextCustomHeightPx = _watermarkCustomTextHeightPx,
                 ImagePath = WatermarkImagePath?.Text?.Trim(),
@@ -158,8 +165,8 @@ namespace MyAPP
                 ImageCustomBottomPt = _watermarkCustomImageBottomPt,
                 ImageCustomWidthPx = _watermarkCustomImageWidthPx,
                 ImageCustomHeightPx = _watermarkCustomImageHeightPx,
-                ImageTileSpacingH = double.TryParse(WatermarkImageSpacingH?.Text, out double ih) ? ih : 80,
-                ImageTileSpacingV = double.TryParse(WatermarkImageSpacingV?.Text, out double iv) ? iv : 80,
+                ImageTileSpacingH = double.TryParse(WatermarkImageSpacingH?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double ih) ? ih : 80,
+                ImageTileSpacingV = double.TryParse(WatermarkImageSpacingV?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double iv) ? iv : 80,
                 PageRangeAll = WatermarkPageAll?.IsChecked != false,
                 PageRangeText = WatermarkPageRangeText?.Text?.Trim()
             };

@@ -78,6 +78,9 @@ namespace MyAPP.Services
             MainDocumentPart mainPart = wordDoc.AddMainDocumentPart();
             mainPart.Document = new W.Document();
             var body = mainPart.Document.AppendChild(new W.Body());
+            // This counter is incremented once for each image placed, so ids stay unique across
+            // pages.
+            uint docPropId = 1;
 
             // Font size: half-points = points * 2. Min 1 half-point.
             foreach (var page in document.GetPages())
@@ -138,8 +141,6 @@ namespace MyAPP.Services
                     runText.Clear();
                     }
 
-                // This counter is incremented once for each image placed on the page.
-                uint docPropId = 1;
                 foreach (var item in items)
                 {
                     double itemY = item.y;
@@ -219,8 +220,9 @@ namespace MyAPP.Services
             isPng = false;
             try
             {
-                // PNG output is preferred. Raw stream bytes are the fallback, and any exception
-                // leaves bytes empty and returns false, so the image is skipped.
+                // PNG output is preferred. Raw stream bytes are the fallback only when they are JPEG
+                // data (FF D8); otherwise, or on any exception, false is returned and the image is
+                // skipped.
                 if (image.TryGetPng(out byte[] png) && png != null && png.Count() > 0)
                 {
                     bytes = png != null ? png : png.ToArray();
@@ -228,7 +230,7 @@ namespace MyAPP.Services
                     return true;
                 }
                 var raw = image.RawBytes;
-                if (raw.Length > 0)
+                if (raw.Length > 1 && raw[0] == 0xFF && raw[1] == 0xD8)
                 {
                     bytes = raw.ToArray();
                     isPng = false;
@@ -443,6 +445,7 @@ namespace MyAPP.Services
             // The output counts as a directory when it already exists as one or has no extension.
             var isDir = Directory.Exists(outputPathOrDir) || string.IsNullOrEmpty(Path.GetExtension(outputPathOrDir));
             var outDir = isDir ? outputPathOrDir : (Path.GetDirectoryName(outputPathOrDir) ?? ".");
+            if (isDir) Directory.CreateDirectory(outDir);
             var baseName = Path.GetFileNameWithoutExtension(isDir ? pdfPath : outputPathOrDir);
 
             for (int i = 0; i < pageCount; i++)

@@ -50,6 +50,24 @@ public class PdfCompressServiceTests
     }
 
     [Fact]
+    public void CompressDeep_WritesToABareFileNameInTheCurrentFolder()
+    {
+        using var t = new TestPdf();
+        var src = t.CreateNumbered("doc.pdf", 2);
+        var output = $"myapp-deep-{Guid.NewGuid():N}.pdf";
+        try
+        {
+            PdfCompressService.CompressDeep(src, output);
+
+            Assert.Equal(new[] { "P1", "P2" }, TestPdf.PageTexts(output));
+        }
+        finally
+        {
+            File.Delete(output);
+        }
+    }
+
+    [Fact]
     public void CompressDeep_StopsOnACancelledToken()
     {
         using var t = new TestPdf();

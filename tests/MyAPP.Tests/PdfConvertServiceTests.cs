@@ -36,6 +36,33 @@ public class PdfConvertServiceTests
     }
 
     [Fact]
+    public void ToDocx_GivesEachImageItsOwnDrawingId()
+    {
+        using var t = new TestPdf();
+        var png = t.CreatePng("dot.png", 8, 8, (x, y) => (200, (byte)(x * 30), (byte)(y * 30)));
+        var src = t.PathOf("images.pdf");
+        using (var pdf = new PdfSharp.Pdf.PdfDocument())
+        {
+            for (var i = 0; i < 2; i++)
+            {
+                using var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(pdf.AddPage());
+                using var image = PdfSharp.Drawing.XImage.FromFile(png);
+                gfx.DrawImage(image, 50, 50, 100, 100);
+            }
+            pdf.Save(src);
+        }
+        var output = t.PathOf("images.docx");
+
+        PdfConvertService.ToDocx(src, output);
+
+        using var doc = WordprocessingDocument.Open(output, false);
+        var ids = doc.MainDocumentPart!.Document!.Body!
+            .Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.DocProperties>().Select(d => d.Id!.Value).ToList();
+        Assert.Equal(2, ids.Count);
+        Assert.Equal(ids.Count, ids.Distinct().Count());
+    }
+
+    [Fact]
     public void ToXlsx_WritesAHeaderThenOneRowPerPage()
     {
         using var t = new TestPdf();
