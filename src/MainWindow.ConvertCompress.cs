@@ -189,11 +189,11 @@ namespace MyAPP
                 var ext = format switch { "docx" => "docx", "xlsx" => "xlsx", "txt" => "txt", "html" => "html", _ => "docx" };
                 var filter = ext switch { "docx" => "Word 文档|*.docx|所有文件|*.*", "xlsx" => "Excel 工作簿|*.xlsx|所有文件|*.*", "txt" => "文本文件|*.txt|所有文件|*.*", "html" => "网页|*.html;*.htm|所有文件|*.*", _ => "所有文件|*.*" };
                 var saveDlg = new SaveFileDialog { Filter = filter, DefaultExt = ext, Title = "选择输出文件" };
-                var src2 = ConvertSourcePath.Text?.Trim();
-                if (!string.IsNullOrEmpty(src2) && File.Exists(src2))
+                var src = ConvertSourcePath.Text?.Trim();
+                if (!string.IsNullOrEmpty(src) && File.Exists(src))
                 {
-                    saveDlg.InitialDirectory = Path.GetDirectoryName(src2) ?? "";
-                    saveDlg.FileName = Path.GetFileNameWithoutExtension(src2) + "." + ext;
+                    saveDlg.InitialDirectory = Path.GetDirectoryName(src) ?? "";
+                    saveDlg.FileName = Path.GetFileNameWithoutExtension(src) + "." + ext;
                 }
                 if (saveDlg.ShowDialog() != true) return;
                 ConvertOutputPath.Text = saveDlg.FileName;
@@ -380,12 +380,9 @@ namespace MyAPP
             // the job most recently started. Earlier sources are replaced without being disposed.
             _compressCts = new System.Threading.CancellationTokenSource();
             var token = _compressCts.Token;
-            // The output path is captured in a local because the lambdas below read it after this
-            // handler has returned, while the text box can still change.
-            var outputPath = output;
             // A file already at the output path (possibly the source itself) is not a leftover of
             // this run, so a failed or cancelled run leaves it alone.
-            bool outputExisted = File.Exists(outputPath);
+            bool outputExisted = File.Exists(output);
 
             // Progress<T> is constructed here on the UI thread, so its callback posts back to that
             // thread and can touch CompressStatusText even though the report comes from the
@@ -402,9 +399,9 @@ namespace MyAPP
                 try
                 {
                     if (isDeep)
-                        PdfCompressService.CompressDeep(src, outputPath, progress, token);
+                        PdfCompressService.CompressDeep(src, output, progress, token);
                     else
-                        PdfCompressService.CompressStandard(src, outputPath, token);
+                        PdfCompressService.CompressStandard(src, output, token);
 
                     // Everything after this point runs on a thread-pool thread, so each control
                     // update is marshalled through Dispatcher.Invoke. All three exit paths restore
@@ -415,8 +412,8 @@ namespace MyAPP
                         CompressCancelButton.Visibility = Visibility.Collapsed;
                         CompressProgressBar.Visibility = Visibility.Collapsed;
                         CompressStatusText.Text = "";
-                        SetStatus("压缩完成：" + outputPath);
-                        var result = MessageBox.Show("压缩完成。\n\n保存位置：" + outputPath + "\n\n是否打开所在文件夹？",
+                        SetStatus("压缩完成：" + output);
+                        var result = MessageBox.Show("压缩完成。\n\n保存位置：" + output + "\n\n是否打开所在文件夹？",
                             "成功", MessageBoxButton.YesNo, MessageBoxImage.Information);
                         if (result == MessageBoxResult.Yes)
                         {
@@ -426,7 +423,7 @@ namespace MyAPP
                                 // the path is quoted so spaces in it survive. If Explorer fails to
                                 // launch, that failure is ignored because the compression itself
                                 // has already succeeded.
-                                System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + outputPath + "\"");
+                                System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + output + "\"");
                             }
                             catch { }
                         }
@@ -437,7 +434,7 @@ namespace MyAPP
                     // A cancelled or failed run can leave a partial output file behind, so a new
                     // one is deleted best-effort. A deletion error is swallowed so the UI reset
                     // below still happens.
-                    try { if (!outputExisted && File.Exists(outputPath)) File.Delete(outputPath); } catch { }
+                    try { if (!outputExisted && File.Exists(output)) File.Delete(output); } catch { }
                     Dispatcher.Invoke(() =>
                     {
                         CompressStartButton.IsEnabled = true;
@@ -450,7 +447,7 @@ namespace MyAPP
                 }
                 catch (Exception ex)
                 {
-                    try { if (!outputExisted && File.Exists(outputPath)) File.Delete(outputPath); } catch { }
+                    try { if (!outputExisted && File.Exists(output)) File.Delete(output); } catch { }
                     Dispatcher.Invoke(() =>
                     {
                         CompressStartButton.IsEnabled = true;

@@ -293,7 +293,7 @@ namespace MyAPP
 
         private void FileAdjustContentArea_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
         {
-            var viewer = sender is DependencyObject dep0 ? VisualTreeHelper.GetParent(dep0) as ScrollViewer : null;
+            var viewer = sender is DependencyObject content ? VisualTreeHelper.GetParent(content) as ScrollViewer : null;
             if (viewer == null) viewer = FileAdjustScrollViewer;
             if (viewer == null) return;
             // A wheel notch scrolls 60 px; positive Delta scrolls up. The result is clamped to

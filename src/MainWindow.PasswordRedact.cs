@@ -324,7 +324,6 @@ public partial class MainWindow : Window
         // A new token source is made per run, so a Cancel click only affects the erase started
         // here; the button stays disabled until one of the three handlers below re-enables it.
         _redactCts = new System.Threading.CancellationTokenSource();
-        string outputPath = outPath;
 
         // The erase runs on a pool thread so the window stays responsive; every control change
         // inside goes through Dispatcher.Invoke because WPF controls may only be touched from the
@@ -357,17 +356,17 @@ public partial class MainWindow : Window
                 // Cancellation is observed inside Erase through the token; a cancel surfaces as
                 // OperationCanceledException and takes the branch that reports cancelled rather
                 // than failed.
-                SensitiveEraseService.Erase(src, outputPath, autoRegions, manualRegions, progress, _redactCts.Token);
+                SensitiveEraseService.Erase(src, outPath, autoRegions, manualRegions, progress, _redactCts.Token);
                 Dispatcher.Invoke(() =>
                 {
                     RedactExecuteButton.IsEnabled = true;
                     RedactCancelButton.Visibility = Visibility.Collapsed;
                     RedactProgressBar.Visibility = Visibility.Collapsed;
                     RedactStatusText.Text = "";
-                    SetStatus("擦除完成：" + outputPath);
-                    if (MessageBox.Show("操作完成。\n\n保存位置：" + outputPath + "\n\n是否打开所在文件夹？", "成功", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
+                    SetStatus("擦除完成：" + outPath);
+                    if (MessageBox.Show("操作完成。\n\n保存位置：" + outPath + "\n\n是否打开所在文件夹？", "成功", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                     {
-                        try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + outputPath + "\""); } catch { }
+                        try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + outPath + "\""); } catch { }
                     }
                 });
             }

@@ -126,14 +126,11 @@ namespace MyAPP
                 {
                     foreach (var item in list)
                     {
-                        System.Windows.Media.ImageSource? thumb;
                         // Catch errors per page, so one page that fails to render is skipped and
                         // the rest still load.
                         try
                         {
-                            var path = item.FullPath;
-                            var pageIndex = item.PageIndexInFile;
-                            thumb = PdfThumbnailService.RenderPage(path, pageIndex);
+                            var thumb = PdfThumbnailService.RenderPage(item.FullPath, item.PageIndexInFile);
                             // A page with no rendered image keeps its empty thumbnail and is not
                             // retried.
                             if (thumb == null) continue;
@@ -181,15 +178,12 @@ namespace MyAPP
             ShowPagePreviewLarge(item.FullPath, item.PageIndexInFile, item.FileName);
         }
 
-        private void ShowPagePreviewLarge(string fullPath, int pageIndexInFile, string fileName)
+        private void ShowPagePreviewLarge(string path, int pageIndex, string fileName)
         {
-            var path = fullPath;
-            var pageIndex = pageIndexInFile;
             var title = $"{fileName} - 第 {pageIndex + 1} 页";
             // Read the page count on the UI thread before starting the task. It decides whether
             // the preview window gets page navigation.
             var totalPages = PdfService.GetPageCount(path);
-            var owner = this;
             var dispatcher = System.Windows.Application.Current.Dispatcher;
             Task.Run(() =>
             {
@@ -211,12 +205,12 @@ namespace MyAPP
                             if (totalPages <= 1)
                             {
                                 win = new ImagePreviewWindow(large, title);
-                                win.Owner = owner;
+                                win.Owner = this;
                             }
                             else
                             {
                                 win = new ImagePreviewWindow(large, title, path, pageIndex, totalPages, null);
-                                win.Owner = owner;
+                                win.Owner = this;
                             }
                             win.Show();
                         }
@@ -234,7 +228,6 @@ namespace MyAPP
             var pageIndex = item.PageIndexInFile;
             var title = $"{item.FileName} - 第 {pageIndex + 1} 页";
             var totalPages = PdfService.GetPageCount(path);
-            var owner = this;
             var dispatcher = System.Windows.Application.Current.Dispatcher;
             Task.Run(() =>
             {
@@ -249,7 +242,7 @@ namespace MyAPP
                             // The window is built with the given selection source even when the
                             // file has only one page.
                             var win = new ImagePreviewWindow(large, title, path, pageIndex, totalPages, selectionSource);
-                            win.Owner = owner;
+                            win.Owner = this;
                             win.Show();
                         }
                         catch { }

@@ -22,19 +22,19 @@ public partial class MainWindow : Window
     private void WatermarkExecute_Click(object sender, RoutedEventArgs e)
     {
         var src = WatermarkSourcePath?.Text?.Trim();
-        var out_ = WatermarkOutputPath?.Text?.Trim();
+        var outputPath = WatermarkOutputPath?.Text?.Trim();
 
         if (string.IsNullOrEmpty(src) || !File.Exists(src))
         {
             MessageBox.Show("请先选择有效的源 PDF 文件。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        if (string.IsNullOrEmpty(out_))
+        if (string.IsNullOrEmpty(outputPath))
         {
             UpdateWatermarkDefaultOutput();
-            out_ = WatermarkOutputPath?.Text?.Trim();
+            outputPath = WatermarkOutputPath?.Text?.Trim();
         }
-        if (string.IsNullOrEmpty(out_))
+        if (string.IsNullOrEmpty(outputPath))
         {
             MessageBox.Show("请选择或输入输出路径。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -167,9 +167,6 @@ public partial class MainWindow : Window
         };
 
         var token = _watermarkCts.Token;
-        // These values are captured into locals so the background lambda never touches WPF
-        // controls off the UI thread.
-        var outputPath = out_;
 
         // The watermarking runs off the UI thread. All control updates go back through
         // Dispatcher.Invoke, because WPF controls can only be touched on their owning thread.

@@ -373,7 +373,7 @@ namespace MyAPP
 			// Width is fixed at 400 px, and height follows the page aspect ratio, clamped to
 			// 300–900. An A4 page of 595×842 pt gives 400·842/595 ≈ 566 px. Landscape 842×595
 			// would give 283, which is raised to 300.
-			var previewH = (int)Math.Max(300, Math.Min(900, 400.0 * pageH / pageW));
+			var previewH = (int)Math.Max(300, Math.Min(900, previewW * pageH / pageW));
 			_watermarkPreviewW = previewW;
 			_watermarkPreviewH = previewH;
 			if (WatermarkPreviewHost != null)
@@ -517,14 +517,14 @@ namespace MyAPP
 			// Indexes 1–9 run row by row: 1–3 top, 4–6 middle, 7–9 bottom, each left/centre/right
 			// with a 24 px margin. On a 400 px canvas with a 120 px item, the right column is at x
 			// = 400 − 24 − 120 = 256.
-			double x4 = m, x5 = (cw - itemW) / 2, x6 = cw - m - itemW;
-			double y7 = m, y8 = (ch - itemH) / 2, y9 = ch - m - itemH;
+			double left = m, centerX = (cw - itemW) / 2, right = cw - m - itemW;
+			double top = m, centerY = (ch - itemH) / 2, bottom = ch - m - itemH;
             return index switch
 			{
-				1 => (x4, y7), 2 => (x5, y7), 3 => (x6, y7),
-				4 => (x4, y8), 5 => (x5, y8), 6 => (x6, y8),
-                7 => (x4, y9), 8 => (x5, y9), 9 => (x6, y9),
-				_ => (x5, y8),
+				1 => (left, top), 2 => (centerX, top), 3 => (right, top),
+				4 => (left, centerY), 5 => (centerX, centerY), 6 => (right, centerY),
+                7 => (left, bottom), 8 => (centerX, bottom), 9 => (right, bottom),
+				_ => (centerX, centerY),
 			};
 		}
 

@@ -286,9 +286,7 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    var path = item.FullPath;
-                    var index = item.PageIndexInFile;
-                    var thumb = PdfThumbnailService.RenderPage(path, index);
+                    var thumb = PdfThumbnailService.RenderPage(item.FullPath, item.PageIndexInFile);
                     if (thumb == null) continue;
                     // Thumbnails are rendered off the UI thread, but ThumbnailSource is set
                     // through the dispatcher because the bound item is observed by WPF on the UI

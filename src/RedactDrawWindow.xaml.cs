@@ -68,13 +68,13 @@ namespace MyAPP
         {
             if (string.IsNullOrEmpty(_pdfPath)) return;
 
-            var (pdfW, pdfH) = PdfService.GetPageSize(_pdfPath!, _currentPageIndex);
+            var (pdfW, pdfH) = PdfService.GetPageSize(_pdfPath, _currentPageIndex);
             if (pdfW <= 0 || pdfH <= 0) return;
             _pdfWidth = pdfW;
             _pdfHeight = pdfH;
 
             // 使用较高分辨率渲染，确保缩略图足够清晰
-            var src = PdfThumbnailService.RenderPage(_pdfPath!, _currentPageIndex, 800, 1100);
+            var src = PdfThumbnailService.RenderPage(_pdfPath, _currentPageIndex, 800, 1100);
             if (src is not BitmapSource bs) return;
 
             // Pixel size is used directly as WPF units, so canvas coordinates map one-to-one onto

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using SM = System.Math;
 
 namespace MyAPP
 {
@@ -86,7 +85,7 @@ namespace MyAPP
                         // 500x1000 image gives height 600 and width 300.
                         if (bmp.PixelWidth > 0 && bmp.PixelHeight > 0)
                         {
-                            Width = SM.Min(bmp.PixelWidth, 800);
+                            Width = Math.Min(bmp.PixelWidth, 800);
                             // Height is computed from the capped width, so the 600 limit is
                             // applied after the width cap.
                             Height = Width * bmp.PixelHeight / bmp.PixelWidth;
@@ -116,7 +115,7 @@ namespace MyAPP
                     SplashImage.Source = bmp;
                     if (bmp.PixelWidth > 0 && bmp.PixelHeight > 0)
                     {
-                        Width = SM.Min(bmp.PixelWidth, 800);
+                        Width = Math.Min(bmp.PixelWidth, 800);
                         Height = Width * bmp.PixelHeight / bmp.PixelWidth;
                         if (Height > 600) { Height = 600; Width = 600 * bmp.PixelWidth / bmp.PixelHeight; }
                     }

@@ -97,7 +97,7 @@ namespace MyAPP.Services
 
             // The parent directory is created because Ghostscript does not create it, and it also
             // serves as the working directory.
-            string? outDir = Path.GetDirectoryName(Path.GetFullPath(writePath)) ?? "";
+            string outDir = Path.GetDirectoryName(Path.GetFullPath(writePath)) ?? "";
             Directory.CreateDirectory(outDir);
 
             if (progress != null)

@@ -130,7 +130,7 @@ namespace MyAPP.Services
                         // Word stores size in half-points, and the cast truncates. 10.5pt becomes
                         // 21 and 10.3pt becomes 20. Anything under 0.5pt becomes 0, which is
                         // raised to 1.
-                        props.AppendChild(new FontSize { Val = ((uint)Math.Max(1, (int)(runPointSize * 2))).ToString() });
+                        props.AppendChild(new FontSize { Val = Math.Max(1, (int)(runPointSize * 2)).ToString() });
                         if (!string.IsNullOrEmpty(runFontName))
                             props.AppendChild(new RunFonts { Ascii = runFontName, EastAsia = runFontName, HighAnsi = runFontName });
                         if (runBold) props.AppendChild(new Bold());
@@ -223,9 +223,9 @@ namespace MyAPP.Services
                 // PNG output is preferred. Raw stream bytes are the fallback only when they are JPEG
                 // data (FF D8); otherwise, or on any exception, false is returned and the image is
                 // skipped.
-                if (image.TryGetPng(out byte[] png) && png != null && png.Count() > 0)
+                if (image.TryGetPng(out byte[] png) && png != null && png.Length > 0)
                 {
-                    bytes = png != null ? png : png.ToArray();
+                    bytes = png;
                     isPng = true;
                     return true;
                 }

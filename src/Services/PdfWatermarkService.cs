@@ -428,10 +428,10 @@ public static class PdfWatermarkService
 
     private static string GetWritePathAvoidingLock(string sourcePath, string outputPath)
     {
-        string full = Path.GetFullPath(sourcePath);
-        string full2 = Path.GetFullPath(outputPath);
+        string fullSource = Path.GetFullPath(sourcePath);
+        string fullOutput = Path.GetFullPath(outputPath);
         // Windows paths are case-insensitive, so the comparison ignores case.
-        if (string.Equals(full, full2, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(fullSource, fullOutput, StringComparison.OrdinalIgnoreCase))
             return Path.Combine(Path.GetDirectoryName(outputPath) ?? Path.GetTempPath(), Path.GetRandomFileName() + ".pdf");
         return outputPath;
     }
