@@ -204,12 +204,12 @@ namespace MyAPP
             {
                 var left = Canvas.GetLeft(WatermarkPreviewTextOverlay);
                 var top = Canvas.GetTop(WatermarkPreviewTextOverlay);
-                var cw = WatermarkPreviewTextOverlay.Width;
-                var ch = WatermarkPreviewTextOverlay.Height;
-                if (double.IsNaN(cw) || cw <= 0) cw = 120;
-                if (double.IsNaN(ch) || ch <= 0) ch = 28;
-                var cx = left + cw / 2;
-                var cy = top + ch / 2;
+                var w = WatermarkPreviewTextOverlay.Width;
+                var h = WatermarkPreviewTextOverlay.Height;
+                if (double.IsNaN(w) || w <= 0) w = 120;
+                if (double.IsNaN(h) || h <= 0) h = 28;
+                var cx = left + w / 2;
+                var cy = top + h / 2;
                 var angle = Math.Atan2(mousePos.Y - cy, mousePos.X - cx) * 180 / Math.PI;
                 // For example, a start rotation of 30, a start bearing of 10 and a current bearing
                 // of 55 give 75. Crossing the ±180 seam makes the difference jump by 360, which a

@@ -57,11 +57,11 @@ public partial class MainWindow : Window
             {
                 Text = content,
                 FontName = WatermarkFontName?.SelectedItem?.ToString() ?? "Microsoft YaHei",
-                FontSizePt = double.TryParse(WatermarkFontSize?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var fs) ? Math.Clamp(fs, 6, 200) : 48,
+                FontSizePt = double.TryParse(WatermarkFontSize?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var fontSize) ? Math.Clamp(fontSize, 6, 200) : 48,
                 Opacity = WatermarkTextOpacitySlider != null ? Math.Clamp(WatermarkTextOpacitySlider.Value / 100.0, 0, 1) : 0.4,
                 RotationDegrees = _watermarkTextRotationDegrees,
-                TileSpacingHorizontalPt = double.TryParse(WatermarkTextSpacingH?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var tsH) ? tsH : 120,
-                TileSpacingVerticalPt = double.TryParse(WatermarkTextSpacingV?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var tsV) ? tsV : 120
+                TileSpacingHorizontalPt = double.TryParse(WatermarkTextSpacingH?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var textSpacingH) ? textSpacingH : 120,
+                TileSpacingVerticalPt = double.TryParse(WatermarkTextSpacingV?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var textSpacingV) ? textSpacingV : 120
             };
             // The colour item's Tag holds "R,G,B". If the tag is missing or any part is not a
             // byte, the options keep their default colour.
@@ -75,9 +75,9 @@ public partial class MainWindow : Window
                     textOpt.B = b;
                 }
             }
-            var (posMode, nine) = GetPositionFromIndex(WatermarkTextPosition?.SelectedIndex ?? 0);
+            var (posMode, gridPosition) = GetPositionFromIndex(WatermarkTextPosition?.SelectedIndex ?? 0);
             textOpt.PositionMode = posMode;
-            textOpt.NineGridPosition = nine;
+            textOpt.NineGridPosition = gridPosition;
             // Custom coordinates are copied only in Custom mode. The nine-grid modes ignore them.
             if (posMode == PdfWatermarkService.PositionMode.Custom)
             {
@@ -102,12 +102,12 @@ public partial class MainWindow : Window
                 MaxHeightPt = 0,
                 Opacity = WatermarkImageOpacitySlider != null ? Math.Clamp(WatermarkImageOpacitySlider.Value / 100.0, 0, 1) : 0.5,
                 RotationDegrees = _watermarkImageRotationDegrees,
-                TileSpacingHorizontalPt = double.TryParse(WatermarkImageSpacingH?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var isH) ? isH : 80,
-                TileSpacingVerticalPt = double.TryParse(WatermarkImageSpacingV?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var isV) ? isV : 80
+                TileSpacingHorizontalPt = double.TryParse(WatermarkImageSpacingH?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var imageSpacingH) ? imageSpacingH : 80,
+                TileSpacingVerticalPt = double.TryParse(WatermarkImageSpacingV?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var imageSpacingV) ? imageSpacingV : 80
             };
-            var (posMode, nine) = GetPositionFromIndex(WatermarkImagePosition?.SelectedIndex ?? 0);
+            var (posMode, gridPosition) = GetPositionFromIndex(WatermarkImagePosition?.SelectedIndex ?? 0);
             imageOpt.PositionMode = posMode;
-            imageOpt.NineGridPosition = nine;
+            imageOpt.NineGridPosition = gridPosition;
             if (posMode == PdfWatermarkService.PositionMode.Custom)
             {
                 imageOpt.CustomLeftPt = _watermarkCustomImageLeftPt;

@@ -153,8 +153,8 @@ namespace MyAPP
                 TextPositionIndex = WatermarkTextPosition?.SelectedIndex ?? 0,
                 TextCustomLeftPt = _watermarkCustomTextLeftPt,
                 TextCustomBottomPt = _watermarkCustomTextBottomPt,
-                TextTileSpacingH = double.TryParse(WatermarkTextSpacingH?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double th) ? th : 120,
-                TextTileSpacingV = double.TryParse(WatermarkTextSpacingV?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double tv) ? tv : 120,
+                TextTileSpacingH = double.TryParse(WatermarkTextSpacingH?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double textSpacingH) ? textSpacingH : 120,
+                TextTileSpacingV = double.TryParse(WatermarkTextSpacingV?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double textSpacingV) ? textSpacingV : 120,
                 TextCustomWidthPx = _watermarkCustomTextWidthPx,
                 TextCustomHeightPx = _watermarkCustomTextHeightPx,
                 ImagePath = WatermarkImagePath?.Text?.Trim(),
@@ -165,8 +165,8 @@ namespace MyAPP
                 ImageCustomBottomPt = _watermarkCustomImageBottomPt,
                 ImageCustomWidthPx = _watermarkCustomImageWidthPx,
                 ImageCustomHeightPx = _watermarkCustomImageHeightPx,
-                ImageTileSpacingH = double.TryParse(WatermarkImageSpacingH?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double ih) ? ih : 80,
-                ImageTileSpacingV = double.TryParse(WatermarkImageSpacingV?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double iv) ? iv : 80,
+                ImageTileSpacingH = double.TryParse(WatermarkImageSpacingH?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double imageSpacingH) ? imageSpacingH : 80,
+                ImageTileSpacingV = double.TryParse(WatermarkImageSpacingV?.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double imageSpacingV) ? imageSpacingV : 80,
                 PageRangeAll = WatermarkPageAll?.IsChecked != false,
                 PageRangeText = WatermarkPageRangeText?.Text?.Trim()
             };
