@@ -31,7 +31,7 @@ namespace MyAPP
             // Searches this assembly, then the entry assembly. The suffix match ignores case, and
             // the first listed match wins.
             if (string.IsNullOrEmpty(nameEndsWith)) return null;
-            foreach (var asm in new[] { Assembly, Assembly.GetEntryAssembly()! })
+            foreach (var asm in new[] { Assembly, Assembly.GetEntryAssembly() })
             {
                 if (asm == null) continue;
                 var names = asm.GetManifestResourceNames();
